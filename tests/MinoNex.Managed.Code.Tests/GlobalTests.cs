@@ -1,0 +1,177 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+using static MinoNex.Managed.Code.Tests.TestSupport;
+
+namespace MinoNex.Managed.Code.Tests
+{
+    public class GlobalRegistryTests
+    {
+        [Fact]
+        public void CreateRegistryKeyValue_writes_one_value_or_a_delimited_list_as_string_or_dword()
+        {
+            string key = NewKey("Create");
+            string full = @"HKEY_LOCAL_MACHINE\" + key;
+
+            Assert.Equal(0, Global.CreateRegistryKeyValue(full, "One", "1"));
+            Assert.Equal(0, Global.CreateRegistryKeyValue(full, "A;B", "x;y", ";"));
+            Assert.Equal(0, Global.CreateRegistryKeyValue(full, "D;E", "7;8", ";", "DWORD"));
+
+            Assert.Equal("1", Value(key, "One"));
+            Assert.Equal("x", Value(key, "A"));
+            Assert.Equal("y", Value(key, "B"));
+            Assert.Equal(7, Value(key, "D"));
+            Assert.Equal(8, Value(key, "E"));
+        }
+
+        [Fact]
+        public void DeleteRegistryKeyValue_removes_one_value_or_a_delimited_list()
+        {
+            string key = NewKey("Delete");
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key, true))
+                foreach (string name in new[] { "A", "B", "C", "Keep" })
+                    k.SetValue(name, name);
+
+            Assert.Equal(0, Global.DeleteRegistryKeyValue(key, "A"));
+            Assert.Equal(0, Global.DeleteRegistryKeyValue(key, "B|C", "|", "HKLM"));
+
+            Assert.Null(Value(key, "A"));
+            Assert.Null(Value(key, "B"));
+            Assert.Null(Value(key, "C"));
+            Assert.Equal("Keep", Value(key, "Keep"));
+        }
+
+        [Fact]
+        public void RemoveLocalMachineRegistryKey_removes_the_key_with_its_subkeys()
+        {
+            string key = NewKey("Remove");
+            Registry.LocalMachine.CreateSubKey(key + @"\Sub\Deeper").Close();
+
+            Assert.Equal(0, Global.RemoveLocalMachineRegistryKey(key));
+
+            Assert.Null(Registry.LocalMachine.OpenSubKey(key));
+        }
+    }
+
+    public class GlobalFileTests
+    {
+        [Fact]
+        public void RenameFile_moves_a_read_only_file_over_an_existing_target()
+        {
+            string dir = NewFolder();
+            string source = Path.Combine(dir, "old.txt"), target = Path.Combine(dir, "new.txt");
+            File.WriteAllText(source, "source");
+            File.SetAttributes(source, FileAttributes.ReadOnly);
+            File.WriteAllText(target, "target");
+            File.SetAttributes(target, FileAttributes.ReadOnly);
+
+            Assert.Equal(0, Global.RenameFile(source, target));
+
+            Assert.False(File.Exists(source));
+            Assert.Equal("source", File.ReadAllText(target));
+            Assert.Equal(1, Global.RenameFile(source, target));
+        }
+
+        [Fact]
+        public void DeleteFile_deletes_a_read_only_file()
+        {
+            string file = Path.Combine(NewFolder(), "ro.txt");
+            File.WriteAllText(file, "x");
+            File.SetAttributes(file, FileAttributes.ReadOnly);
+
+            Assert.Equal(0, Global.DeleteFile(file));
+
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void MoveDirectory_moves_the_folder_with_its_files()
+        {
+            string dir = NewFolder();
+            string source = Path.Combine(dir, "from"), target = Path.Combine(dir, "to");
+            Directory.CreateDirectory(source);
+            File.WriteAllText(Path.Combine(source, "f.txt"), "x");
+
+            Assert.Equal(0, Global.MoveDirectory(source, target));
+
+            Assert.False(Directory.Exists(source));
+            Assert.True(File.Exists(Path.Combine(target, "f.txt")));
+        }
+
+        [Fact]
+        public void RemoveEmptyDirectory_removes_empty_folders_and_keeps_those_that_hold_a_file()
+        {
+            string dir = NewFolder();
+            Directory.CreateDirectory(Path.Combine(dir, "empty", "nested"));
+            Directory.CreateDirectory(Path.Combine(dir, "full"));
+            File.WriteAllText(Path.Combine(dir, "full", "f.txt"), "x");
+
+            Assert.Equal(0, Global.RemoveEmptyDirectory(dir));
+
+            Assert.False(Directory.Exists(Path.Combine(dir, "empty")));
+            Assert.True(File.Exists(Path.Combine(dir, "full", "f.txt")));
+        }
+    }
+
+    public class GlobalProcessTests
+    {
+        [Fact]
+        public void LaunchAnExecutable_returns_the_exit_code_and_1_for_a_missing_program()
+        {
+            string dir = NewFolder();
+            Script(dir, "code.sh", "exit $1");
+
+            Assert.Equal(3, Global.LaunchAnExecutable(dir, "code.sh", "3"));
+            Assert.Equal(0, Global.LaunchAnExecutable(dir, "code.sh", "0"));
+            Assert.Equal(1, Global.LaunchAnExecutable(dir, "missing.sh"));
+        }
+
+        [Fact]
+        public void TerminateProcess_ends_the_processes_of_that_name()
+        {
+            string name = "ca" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string program = Path.Combine(NewFolder(), name);
+            File.Copy("/bin/sleep", program);
+            Process.Start("chmod", "+x " + program).WaitForExit();
+            Process process = Process.Start(program, "60");
+
+            Assert.Equal(0, new Global().TerminateProcess(name));
+
+            Assert.True(process.WaitForExit(5000));
+        }
+    }
+
+    public class GlobalTextTests
+    {
+        [Fact]
+        public void CompareVersion_orders_dotted_comma_and_hex_forms()
+        {
+            Assert.Equal(-1, Global.CompareVersion("1.2.3.4", "1.2.4.0"));
+            Assert.Equal(1, Global.CompareVersion("2.0", "1.9"));
+            Assert.Equal(0, Global.CompareVersion("1,2,3,4", "1.2.3.4"));
+            // #x form: four little-endian 16-bit words, the major version last.
+            Assert.Equal(0, Global.CompareVersion("#x0400030002000100", "1.2.3.4"));
+            Assert.Equal(1, Global.CompareVersion("not a version", "1.0"));
+        }
+
+        [Fact]
+        public void EncryptPassword_is_empty_for_empty_and_stable_for_the_same_password()
+        {
+            Assert.Equal(string.Empty, Global.EncryptPassword(""));
+            string once = Global.EncryptPassword("Secret1");
+            Assert.Equal(once, Global.EncryptPassword("Secret1"));
+            Assert.NotEqual(once, Global.EncryptPassword("Secret2"));
+        }
+
+        [Fact]
+        public void DecryptString_reverses_EncryptString()
+        {
+            string encrypted = Global.EncryptString("srv;usr");
+
+            Assert.NotEqual("srv;usr", encrypted);
+            Assert.Equal("srv;usr", Global.DecryptString(encrypted));
+        }
+    }
+}

@@ -1,0 +1,76 @@
+using Microsoft.Win32;
+using Xunit;
+using static MinoNex.Managed.Code.Tests.TestSupport;
+
+namespace MinoNex.Managed.Code.Tests
+{
+    public class ThinPrintSharedDllTests
+    {
+        const string Dll = @"C:\Program Files\MinoNexTests\shared.dll";
+        const string Key64 = @"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\SharedDlls";
+        const string Key32 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\SharedDlls";
+
+        static void Count(string key, int count)
+        {
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
+                k.SetValue(Dll, count, RegistryValueKind.DWord);
+        }
+
+        [Fact]
+        public void DeleteOrReduceSharedDll64_reduces_or_removes_the_count_and_with_check64And32_the_other_key()
+        {
+            Count(Key64, 3);
+            Count(Key32, 1);
+
+            Assert.Equal(0, ThinPrint.DeleteOrReduceSharedDll64(Dll, false));
+            Assert.Equal(2, Value(Key64, Dll));
+            Assert.Equal(1, Value(Key32, Dll));
+
+            Count(Key64, 1);
+            Assert.Equal(0, ThinPrint.DeleteOrReduceSharedDll64(Dll, true));
+            Assert.Null(Value(Key64, Dll));
+            Assert.Null(Value(Key32, Dll));
+        }
+
+        [Fact]
+        public void DeleteOrReduceSharedDll32_reduces_the_count_and_a_missing_key_gives_1()
+        {
+            Count(Key32, 3);
+            Assert.Equal(0, ThinPrint.DeleteOrReduceSharedDll32(Dll));
+            Assert.Equal(2, Value(Key32, Dll));
+
+            Registry.LocalMachine.DeleteSubKeyTree(Key32);
+            Registry.LocalMachine.DeleteSubKeyTree(Key64, false);
+            Assert.Equal(1, ThinPrint.DeleteOrReduceSharedDll32(Dll));
+            Assert.Equal(1, ThinPrint.DeleteOrReduceSharedDll64(Dll, false));
+        }
+    }
+
+    public class ThinPrintDeviceSetupTests
+    {
+        [Fact]
+        public void SetDeviceSetupSettings_deletes_and_writes_values_under_the_printers_key()
+        {
+            string key = NewKey(@"Printers\Lab1\Settings");
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key, true))
+            {
+                k.SetValue("Old1", "a");
+                k.SetValue("Old2", "b");
+            }
+
+            Assert.Equal(0, ThinPrint.SetDeviceSetupSettings(Key + @"\Printers\#\Settings", "Old1|Old2",
+                "Port#FILE:#STRING|Copies#2#DWORD|Skipped#x#BINARY", "Lab1"));
+
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
+            {
+                Assert.Equal(new[] { "Copies", "Port" }, System.Linq.Enumerable.OrderBy(k.GetValueNames(), n => n));
+                Assert.Equal(RegistryValueKind.String, k.GetValueKind("Port"));
+                Assert.Equal("FILE:", k.GetValue("Port"));
+                Assert.Equal(RegistryValueKind.DWord, k.GetValueKind("Copies"));
+                Assert.Equal(2, k.GetValue("Copies"));
+            }
+            Assert.Equal(1, ThinPrint.SetDeviceSetupSettings(Key + @"\Printers\#\Settings", "Old1", "Port#LPT1:#STRING", "Lab1"));
+            Assert.Equal("FILE:", Value(key, "Port"));
+        }
+    }
+}
