@@ -15,3 +15,34 @@ namespace MinoNex.Managed.Code.Tests
         }
     }
 }
+
+namespace MinoNex.Managed.Code.Tests
+{
+    public class CyrarixSessionTests
+    {
+        static readonly System.IntPtr Session = new System.IntPtr(1);
+
+        static string Property(string name)
+        {
+            var value = new System.Text.StringBuilder(256);
+            int length = 256;
+            Cyrarix.MsiGetProperty(Session, name, value, ref length);
+            return value.ToString();
+        }
+
+        [Fact]
+        public void CheckOriginalDatabasHasServerData_sets_server_and_user_from_a_renamed_installer()
+        {
+            Cyrarix.MsiSetProperty(Session, "BaseInstallerName", "Setup.msi");
+            Cyrarix.MsiSetProperty(Session, "OriginalDatabase", @"C:\Downloads\Setup.msi");
+            Cyrarix.MsiSetProperty(Session, "CCSSERVERNAME", "");
+            Assert.Equal(1, Cyrarix.CheckOriginalDatabasHasServerData(Session));
+            Assert.Equal("", Property("CCSSERVERNAME"));
+
+            Cyrarix.MsiSetProperty(Session, "OriginalDatabase", @"C:\Downloads\" + Global.EncryptString("srv;usr") + ".msi");
+            Assert.Equal(0, Cyrarix.CheckOriginalDatabasHasServerData(Session));
+            Assert.Equal("srv", Property("CCSSERVERNAME"));
+            Assert.Equal("usr", Property("CCSSERVERUSER"));
+        }
+    }
+}

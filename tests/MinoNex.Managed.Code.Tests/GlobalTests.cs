@@ -55,6 +55,34 @@ namespace MinoNex.Managed.Code.Tests
         }
     }
 
+    public class GlobalNativeRegistryTests
+    {
+        [Fact]
+        public void CheckIfLocalMachineRegKeyExists_is_1_when_one_of_the_keys_is_there()
+        {
+            string key = NewKey("Exists");
+
+            Assert.Equal(1, Global.CheckIfLocalMachineRegKeyExists(Key + @"\Missing|" + key));
+            Assert.Equal(0, Global.CheckIfLocalMachineRegKeyExists(Key + @"\Missing|" + Key + @"\Missing2"));
+        }
+
+        [Fact]
+        public void GetLocalMachineRegKeyValue_reads_the_value_empty_or_null()
+        {
+            string key = NewKey("Read");
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key, true))
+            {
+                k.SetValue("Path", @"C:\Program Files\MinoNex");
+                k.SetValue("Blank", "");
+            }
+
+            Assert.Equal(@"C:\Program Files\MinoNex", Global.GetLocalMachineRegKeyValue(key, "Path"));
+            Assert.Equal("empty", Global.GetLocalMachineRegKeyValue(key, "Blank"));
+            Assert.Null(Global.GetLocalMachineRegKeyValue(key, "Missing"));
+            Assert.Null(Global.GetLocalMachineRegKeyValue(Key + @"\Missing", "Path"));
+        }
+    }
+
     public class GlobalFileTests
     {
         [Fact]

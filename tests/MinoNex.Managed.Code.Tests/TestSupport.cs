@@ -34,11 +34,64 @@ namespace MinoNex.Managed.Code.Tests
             return dir;
         }
 
+        // The lines that the stand-ins in stubs/ write to their journal while the action runs.
+        public static string[] Journal(Action action)
+        {
+            string path = Environment.GetEnvironmentVariable("STUBS_JOURNAL");
+            path = string.IsNullOrEmpty(path) ? "/tmp/stubs-journal.log" : path;
+            long start = File.Exists(path) ? new FileInfo(path).Length : 0;
+            action();
+            if (!File.Exists(path)) return new string[0];
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
+            {
+                stream.Seek(start, SeekOrigin.Begin);
+                return new StreamReader(stream).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            }
+        }
+
+        // CUPS printers (the printer list under Mono) with the Port and Printer Driver values that Windows keeps.
+        public static IDisposable Printers(params string[] namePortDriver)
+        {
+            for (int i = 0; i < namePortDriver.Length; i += 3)
+            {
+                Run("lpadmin", "-p " + namePortDriver[i] + " -E -v file:///dev/null");
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(PrintersKey + namePortDriver[i]))
+                {
+                    k.SetValue("Port", namePortDriver[i + 1]);
+                    k.SetValue("Printer Driver", namePortDriver[i + 2]);
+                }
+            }
+            return new Removal(() =>
+            {
+                for (int i = 0; i < namePortDriver.Length; i += 3)
+                {
+                    Run("lpadmin", "-x " + namePortDriver[i]);
+                    Registry.LocalMachine.DeleteSubKeyTree(PrintersKey + namePortDriver[i], false);
+                }
+            });
+        }
+
+        const string PrintersKey = @"SYSTEM\CurrentControlSet\Control\Print\Printers\";
+
+        class Removal : IDisposable
+        {
+            readonly Action remove;
+            public Removal(Action remove) { this.remove = remove; }
+            public void Dispose() { remove(); }
+        }
+
+        static void Run(string program, string arguments)
+        {
+            Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false });
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+        }
+
         public static string Script(string dir, string name, string body)
         {
             string path = Path.Combine(dir, name);
             File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
-            Process.Start("chmod", "+x " + path).WaitForExit();
+            Run("chmod", "+x " + path);
             return path;
         }
     }

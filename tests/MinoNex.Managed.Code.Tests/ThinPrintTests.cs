@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 using static MinoNex.Managed.Code.Tests.TestSupport;
@@ -71,6 +72,32 @@ namespace MinoNex.Managed.Code.Tests
             }
             Assert.Equal(1, ThinPrint.SetDeviceSetupSettings(Key + @"\Printers\#\Settings", "Old1", "Port#LPT1:#STRING", "Lab1"));
             Assert.Equal("FILE:", Value(key, "Port"));
+        }
+    }
+
+    public class ThinPrintCleanupTests
+    {
+        const string Monitors = @"SYSTEM\CurrentControlSet\Control\Print\Monitors\";
+
+        [Fact]
+        public void CleanupSystemBeforeInstallationWithoutUpgrade_deletes_gateway_printers_and_moves_monitor_ports_to_FILE()
+        {
+            Registry.LocalMachine.CreateSubKey(@"Software\ThinPrint\TPAutoConnect").Close();
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Monitors + @"ThinPrint Port\Portnamen"))
+                k.SetValue("TPA1:", "");
+            Registry.LocalMachine.CreateSubKey(Monitors + @"ThinPrint PrintToCloud\Ports\tpc1:").Close();
+
+            using (Printers("MnxGw", "USB001", "TP Output Gateway", "MnxA", "TPA1:", "Driver A", "MnxB", "tpc1:", "Driver B", "MnxC", "LPT1:", "Driver C"))
+            {
+                // Mono has no system directory: the method stops at its file step and returns 1.
+                string[] lines = Journal(() => Assert.Equal(1, ThinPrint.CleanupSystemBeforeInstallationWithoutUpgrade()));
+
+                Assert.Equal(new[] { "PrintUIEntry /dl /q /n \"MnxGw\"", "PrintUIEntry /Xs /q /n \"MnxA\" PortName \"FILE:\"",
+                    "PrintUIEntry /Xs /q /n \"MnxB\" PortName \"FILE:\"" }, lines.Where(line => line.Contains("\"Mnx")));
+                Assert.Equal(0, Global.CheckIfLocalMachineRegKeyExists(@"Software\ThinPrint\TPAutoConnect"));
+            }
+            Registry.LocalMachine.DeleteSubKeyTree(Monitors + "ThinPrint Port");
+            Registry.LocalMachine.DeleteSubKeyTree(Monitors + "ThinPrint PrintToCloud");
         }
     }
 }

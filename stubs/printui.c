@@ -1,0 +1,14 @@
+/*
+ * Stand-in for printui.dll (built as stubs/bin/printui.dll). The print spooler and its printer
+ * dialogs are Windows' own, so PrintUIEntry only writes the command line that it was given to
+ * the journal (stub.h) and answers success.
+ */
+#include "stub.h"
+
+int PrintUIEntry(void *hwnd, void *hinst, const uint16_t *commandLine, int show)
+{
+    char *line = utf8(commandLine);
+    journal("PrintUIEntry %s", line ? line : "");
+    free(line);
+    return ERROR_SUCCESS;
+}
