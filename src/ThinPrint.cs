@@ -320,8 +320,9 @@ namespace MinoNex.Managed.Code
 		{
 			// Variables
 			RegistryKey regkeyDKmS = null;
-			// Created before the try so the finally block can reach it on every path.
-			Process ExecFileProc = new Process();
+			// Created just before rundll32 starts, so the finally block finds it null when the
+			// method fails before anything is started.
+			Process ExecFileProc = null;
 			object backupValue, alternateValueObject;
 			string strUserName;
 			DateTime dTime1;
@@ -347,6 +348,7 @@ namespace MinoNex.Managed.Code
 				regkeyDKmS.SetValue(valueName, alternateValueObject, RegistryValueKind.MultiString);
 
 				// -- Start FileExecution
+				ExecFileProc = new Process();
 				ExecFileProc.StartInfo.FileName = System.Environment.SystemDirectory + @"\rundll32.exe";
 				ExecFileProc.StartInfo.CreateNoWindow = true; // Does not work. The runlldll32 window still opens...
 				ExecFileProc.StartInfo.UseShellExecute = false;

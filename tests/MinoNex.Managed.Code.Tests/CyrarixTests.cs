@@ -45,4 +45,18 @@ namespace MinoNex.Managed.Code.Tests
             Assert.Equal("usr", Property("CCSSERVERUSER"));
         }
     }
+
+    public class CyrarixIisTests
+    {
+        [Fact]
+        public void SetIISAppPoolIdentity_runs_appcmd_with_the_decrypted_password_or_names_the_missing_file()
+        {
+            string folder = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs");
+
+            Assert.Equal(new[] { @"appcmd.exe set config -section:system.applicationHost/applicationPools /[name=Pool1].processModel.userName:DOM\svc /[name=Pool1].processModel.password:pa55 /commit:apphost" },
+                TestSupport.Journal(() => Assert.Equal(0, new Cyrarix().SetIISAppPoolIdentity(folder, "Pool1", @"DOM\svc", Global.EncryptString("pa55")))));
+            Assert.Equal(@"File /tmp\appcmd.exe not found!", Assert.Throws<System.Exception>(() =>
+                new Cyrarix().SetIISAppPoolIdentity("/tmp", "Pool1", "svc", Global.EncryptString("pa55"))).Message);
+        }
+    }
 }

@@ -1,6 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 using static MinoNex.Managed.Code.Tests.TestSupport;
@@ -200,6 +205,79 @@ namespace MinoNex.Managed.Code.Tests
 
             Assert.NotEqual("srv;usr", encrypted);
             Assert.Equal("srv;usr", Global.DecryptString(encrypted));
+        }
+    }
+
+    public class GlobalProgramTests
+    {
+        [Fact]
+        public void AddFirewallPortException_and_RemoveFirewallException_run_netsh_with_the_stripped_rule()
+        {
+            Assert.Equal(new[] { "Netsh.exe Advfirewall Firewall add Rule Name=Web Rule Dir=in action=allow protocol=TCP localport=8080" },
+                Journal(() => Assert.Equal(0, Global.AddFirewallPortException("Web \"Rule\"", " 8080 ", "i n", "allow\"", "TCP"))));
+            Assert.Equal(new[] { "Netsh.exe Advfirewall Firewall delete Rule Name=Web Rule" },
+                Journal(() => Assert.Equal(0, Global.RemoveFirewallException("Web Rule"))));
+        }
+
+        [Fact]
+        public void ExecuteCommandAndRunProgress_shows_the_title_and_message_until_the_command_has_ended()
+        {
+            string dir = NewFolder(), done = Path.Combine(dir, "done");
+            Script(dir, "long.sh", "sleep 2; echo \"$*\" > " + done);
+            string shown = null;
+            var watcher = new Thread(() =>
+            {
+                for (int i = 0; i < 100 && shown == null; i++, Thread.Sleep(50))
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                        if (form.Visible && form.Text == "Installing")
+                            shown = form.Text + "|" + string.Join("|", form.Controls.OfType<Label>().Select(label => label.Text));
+            });
+            watcher.Start();
+
+            new Global().ExecuteCommandAndRunProgress(dir + @"\long.sh", "a b", "Installing", "Please wait");
+
+            Assert.Equal("a b\n", File.ReadAllText(done));
+            watcher.Join();
+            Assert.Equal("Installing|Please wait", shown);
+        }
+
+        [Fact]
+        public void GetUrlResponse_gives_OK_or_BadRequest_and_sends_the_credentials()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string prefix = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.AuthenticationSchemeSelectorDelegate = request =>
+                request.Url.AbsolutePath == "/secure" ? AuthenticationSchemes.Basic : AuthenticationSchemes.Anonymous;
+            listener.Start();
+            string credentials = null;
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    var identity = context.User == null ? null : (HttpListenerBasicIdentity)context.User.Identity;
+                    if (identity != null) credentials = identity.Name + ":" + identity.Password;
+                    context.Response.StatusCode = context.Request.Url.AbsolutePath == "/missing" ? 404 : 200;
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+
+            try
+            {
+                Assert.Equal("OK", Global.GetUrlResponse(prefix + "page", null, null));
+                Assert.Equal("BadRequest", Global.GetUrlResponse(prefix + "missing", null, null));
+                Assert.Equal("OK", Global.GetUrlResponse(prefix + "secure", "installer", "s3cret"));
+                Assert.Equal("installer:s3cret", credentials);
+            }
+            finally
+            {
+                listener.Close();
+            }
         }
     }
 }

@@ -34,18 +34,26 @@ namespace MinoNex.Managed.Code.Tests
             return dir;
         }
 
-        // The lines that the stand-ins in stubs/ write to their journal while the action runs.
-        public static string[] Journal(Action action)
+        // The lines that the stand-ins in stubs/ write to their journal while the action runs, and
+        // until one of them starts with waitFor, for a program that is still starting.
+        public static string[] Journal(Action action, string waitFor = null)
         {
             string path = Environment.GetEnvironmentVariable("STUBS_JOURNAL");
             path = string.IsNullOrEmpty(path) ? "/tmp/stubs-journal.log" : path;
             long start = File.Exists(path) ? new FileInfo(path).Length : 0;
             action();
-            if (!File.Exists(path)) return new string[0];
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
+            for (int wait = 0; ; wait++)
             {
-                stream.Seek(start, SeekOrigin.Begin);
-                return new StreamReader(stream).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] lines = new string[0];
+                if (File.Exists(path))
+                    using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        stream.Seek(start, SeekOrigin.Begin);
+                        lines = new StreamReader(stream).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    }
+                if (waitFor == null || wait == 100 || Array.Exists(lines, line => line.StartsWith(waitFor)))
+                    return lines;
+                System.Threading.Thread.Sleep(100);
             }
         }
 

@@ -100,4 +100,42 @@ namespace MinoNex.Managed.Code.Tests
             Registry.LocalMachine.DeleteSubKeyTree(Monitors + "ThinPrint PrintToCloud");
         }
     }
+
+    public class ThinPrintFirstRunTests
+    {
+        static string Settings(bool withAlternate)
+        {
+            string key = NewKey(@"Printers\Lab1\Settings");
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key, true))
+            {
+                k.SetValue("Name", new[] { "Original" }, RegistryValueKind.MultiString);
+                if (withAlternate) k.SetValue("DEFAULT ENGLISH", new[] { "English" }, RegistryValueKind.MultiString);
+                k.SetValue("_Name", "first run");
+            }
+            return key;
+        }
+
+        [Fact]
+        public void PreparePrinterForFirstRun_runs_rundll32_for_the_printer_and_restores_the_value()
+        {
+            string key = Settings(true);
+
+            string[] lines = Journal(() => Assert.Equal(0, ThinPrint.PreparePrinterForFirstRun(Key + @"\Printers\#\Settings", "Name",
+                "DEFAULT ENGLISH", "printui.dll,PrintUIEntry /e /n #", "Lab1")), "rundll32.exe");
+
+            Assert.Equal(new[] { "rundll32.exe printui.dll,PrintUIEntry /e /n Lab1" }, lines);
+            Assert.Equal(new[] { "Original" }, Value(key, "Name"));
+            Assert.Null(Value(key, "_Name"));
+        }
+
+        [Fact]
+        public void PreparePrinterForFirstRun_without_the_alternate_value_returns_1_and_starts_nothing()
+        {
+            string key = Settings(false);
+
+            Assert.Empty(Journal(() => Assert.Equal(1, ThinPrint.PreparePrinterForFirstRun(Key + @"\Printers\#\Settings", "Name",
+                "DEFAULT ENGLISH", "printui.dll,PrintUIEntry /e /n #", "Lab1"))));
+            Assert.Equal("first run", Value(key, "_Name"));
+        }
+    }
 }
