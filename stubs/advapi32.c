@@ -41,23 +41,40 @@ static char *folder(uintptr_t key)
     return NULL;
 }
 
+/* UTF-8, whatever the process's own locale is. */
+static locale_t utf8Locale(void)
+{
+    static locale_t utf;
+    if (!utf)
+        utf = newlocale(LC_CTYPE_MASK, "C.UTF-8", (locale_t)0);
+    return utf;
+}
+
+/* UTF-8 text as wide characters, in memory the caller frees; n is their count. */
+static wchar_t *widen(const char *text, size_t *n)
+{
+    locale_t old = uselocale(utf8Locale());
+    *n = mbstowcs(NULL, text, 0);
+    wchar_t *wide = malloc((*n + 1) * sizeof *wide);
+    mbstowcs(wide, text, *n + 1);
+    uselocale(old);
+    return wide;
+}
+
 /* base/subKey with backslashes as slashes and the name lowercased, as Mono stores it. */
 static char *join(const char *base, const char *subKey)
 {
     if (!subKey || !*subKey)
         return strdup(base);
-    locale_t utf = newlocale(LC_CTYPE_MASK, "C.UTF-8", (locale_t)0);
-    locale_t old = uselocale(utf);
-    size_t n = mbstowcs(NULL, subKey, 0);
-    wchar_t *wide = malloc((n + 1) * sizeof *wide);
-    mbstowcs(wide, subKey, n + 1);
+    size_t n;
+    wchar_t *wide = widen(subKey, &n);
     for (size_t i = 0; i < n; i++)
         wide[i] = wide[i] == L'\\' ? L'/' : towlower(wide[i]);
     char *path = malloc(strlen(base) + n * 4 + 2);
     sprintf(path, "%s/", base);
+    locale_t old = uselocale(utf8Locale());
     wcstombs(path + strlen(path), wide, n * 4 + 1);
     uselocale(old);
-    freelocale(utf);
     free(wide);
     return path;
 }
@@ -157,13 +174,8 @@ static char *unescape(const char *start, const char *end)
 /* Appends UTF-8 text as UTF-16 with its terminator; returns the new length in bytes. */
 static size_t appendUtf16(uint8_t **data, size_t length, const char *text)
 {
-    locale_t utf = newlocale(LC_CTYPE_MASK, "C.UTF-8", (locale_t)0);
-    locale_t old = uselocale(utf);
-    size_t n = mbstowcs(NULL, text, 0);
-    wchar_t *wide = malloc((n + 1) * sizeof *wide);
-    mbstowcs(wide, text, n + 1);
-    uselocale(old);
-    freelocale(utf);
+    size_t n;
+    wchar_t *wide = widen(text, &n);
     *data = realloc(*data, length + (n + 1) * 4);
     for (size_t i = 0; i <= n; i++) {
         uint32_t c = (uint32_t)wide[i];
