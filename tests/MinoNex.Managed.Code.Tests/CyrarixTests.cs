@@ -14,10 +14,7 @@ namespace MinoNex.Managed.Code.Tests
             Assert.Null(cyrarix.RemoveLastBackslash(null));
         }
     }
-}
 
-namespace MinoNex.Managed.Code.Tests
-{
     public class CyrarixSessionTests
     {
         static readonly System.IntPtr Session = new System.IntPtr(1);

@@ -64,7 +64,7 @@ namespace MinoNex.Managed.Code.Tests
 
             using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
             {
-                Assert.Equal(new[] { "Copies", "Port" }, System.Linq.Enumerable.OrderBy(k.GetValueNames(), n => n));
+                Assert.Equal(new[] { "Copies", "Port" }, k.GetValueNames().OrderBy(n => n));
                 Assert.Equal(RegistryValueKind.String, k.GetValueKind("Port"));
                 Assert.Equal("FILE:", k.GetValue("Port"));
                 Assert.Equal(RegistryValueKind.DWord, k.GetValueKind("Copies"));
