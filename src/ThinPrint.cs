@@ -59,9 +59,9 @@ namespace MinoNex.Managed.Code
 			RegistryKey regkeyShDl = null;
 			try
 			{
-				// Opens the key under the Wow6432Node path for writing; if it is missing the
-				// method returns 1 without touching the other SharedDlls key.
-				regkeyShDl = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\SharedDlls"
+				// Opens the 64-bit SharedDlls key (the path without Wow6432Node) for writing; if it
+				// is missing the method returns 1 without touching the other SharedDlls key.
+				regkeyShDl = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\SharedDlls"
 					, RegistryKeyPermissionCheck.ReadWriteSubTree
 					, RegistryRights.FullControl);
 				if (regkeyShDl == null) return 1;
@@ -114,11 +114,11 @@ namespace MinoNex.Managed.Code
 			try
 			{
 				// If jre (32Bit) is installed on a 64Bit OS: HKLM\SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\SharedDlls
-				regkeySharedDlls = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\SharedDlls"
+				regkeySharedDlls = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\SharedDlls"
 					, RegistryKeyPermissionCheck.ReadWriteSubTree
 					, RegistryRights.FullControl);
 
-				// Opens the SharedDlls path without Wow6432Node; a missing key gives 1.
+				// Opens the 32-bit SharedDlls key under Wow6432Node; a missing key gives 1.
 				if (regkeySharedDlls == null) return 1;
 
 				// Same count rule as the 64 variant; SetValue with an int writes a DWORD, so the
@@ -394,14 +394,21 @@ namespace MinoNex.Managed.Code
 					dTime1 = System.DateTime.Now;
 					// A second wait of at most one second. Kill runs only when the measured time
 					// exceeds one second: a process already idle returns at once and survives,
-					// while one still busy uses up the 1000 ms limit and is killed. Dispose runs
-					// in both cases.
-					ExecFileProc.WaitForInputIdle(1000);
-					dTime2 = System.DateTime.Now;
-					dTime2.Subtract(dTime1);
+					// while one still busy uses up the 1000 ms limit and is killed. A process that
+					// never started, has exited or has no window makes the wait throw, and there
+					// is nothing left to end. Dispose runs in every case.
+					try
+					{
+						ExecFileProc.WaitForInputIdle(1000);
+						dTime2 = System.DateTime.Now;
+						dTime2.Subtract(dTime1);
 
-					if (dTime2.Subtract(dTime1).TotalSeconds > 1) //hanging - even with input ilde.
-						ExecFileProc.Kill();
+						if (dTime2.Subtract(dTime1).TotalSeconds > 1) //hanging - even with input ilde.
+							ExecFileProc.Kill();
+					}
+					catch (InvalidOperationException)
+					{
+					}
 					ExecFileProc.Dispose();
 
 				}
@@ -437,15 +444,15 @@ namespace MinoNex.Managed.Code
 				// Access the controlled regkey of the printer that contains DeviceSettingsBackup and DeviceSettingsBackupAdvanced
 				regkeyDKmS = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_subKey, true);
 
-				// Both lists are |-separated; an empty string still splits into one empty entry.
-				arrValuesToChange = _valuesToChange.Split(new Char[] { '|' });
-				arrValuesToDelete = _valuesToDelete.Split(new Char[] { '|' });
+				// Both lists are |-separated; empty entries are dropped, so an empty string is an
+				// empty list.
+				arrValuesToChange = _valuesToChange.Split(new Char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+				arrValuesToDelete = _valuesToDelete.Split(new Char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
 				foreach (string _valueToDelete in arrValuesToDelete)
 				{
 					// DeleteValue throws when the value is absent, so a missing name ends the
-					// method with 1 and leaves the later deletions and all changes undone; an
-					// empty entry names the key's default value.
+					// method with 1 and leaves the later deletions and all changes undone.
 					regkeyDKmS.DeleteValue(_valueToDelete);
 				}
 
@@ -508,9 +515,9 @@ namespace MinoNex.Managed.Code
 				// Access the controlled target regkey of the printer that gets changed temporarily
 				regkeyDKmS = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_subKey, true);
 
-                // The security object starts empty instead of being read from the key with
-                // GetAccessControl, and that object is what SetAccessControl receives.
-                RegistrySecurity security = new RegistrySecurity();
+                // The key's own access rules are read, the rule is removed from them, and
+                // SetAccessControl writes the rest back.
+                RegistrySecurity security = regkeyDKmS.GetAccessControl();
                 security.RemoveAccessRule(new RegistryAccessRule(identity, RegistryRights.FullControl, AccessControlType.Allow));
                 regkeyDKmS.SetAccessControl(security);
 

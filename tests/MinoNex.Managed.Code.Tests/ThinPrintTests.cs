@@ -8,8 +8,8 @@ namespace MinoNex.Managed.Code.Tests
     public class ThinPrintSharedDllTests
     {
         const string Dll = @"C:\Program Files\MinoNexTests\shared.dll";
-        const string Key64 = @"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\SharedDlls";
-        const string Key32 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\SharedDlls";
+        const string Key64 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\SharedDlls";
+        const string Key32 = @"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\SharedDlls";
 
         static void Count(string key, int count)
         {
@@ -72,6 +72,12 @@ namespace MinoNex.Managed.Code.Tests
             }
             Assert.Equal(1, ThinPrint.SetDeviceSetupSettings(Key + @"\Printers\#\Settings", "Old1", "Port#LPT1:#STRING", "Lab1"));
             Assert.Equal("FILE:", Value(key, "Port"));
+
+            // An empty list of values to delete or to change is no error.
+            Assert.Equal(0, ThinPrint.SetDeviceSetupSettings(Key + @"\Printers\#\Settings", "", "Port#LPT2:#STRING", "Lab1"));
+            Assert.Equal("LPT2:", Value(key, "Port"));
+            Assert.Equal(0, ThinPrint.SetDeviceSetupSettings(Key + @"\Printers\#\Settings", "Copies", "", "Lab1"));
+            Assert.Null(Value(key, "Copies"));
         }
     }
 
@@ -136,6 +142,24 @@ namespace MinoNex.Managed.Code.Tests
             Assert.Empty(Journal(() => Assert.Equal(1, ThinPrint.PreparePrinterForFirstRun(Key + @"\Printers\#\Settings", "Name",
                 "DEFAULT ENGLISH", "printui.dll,PrintUIEntry /e /n #", "Lab1"))));
             Assert.Equal("first run", Value(key, "_Name"));
+        }
+
+        [Fact]
+        public void PreparePrinterForFirstRun_restores_the_value_when_rundll32_cannot_start()
+        {
+            string key = Settings(true);
+            string path = System.Environment.GetEnvironmentVariable("PATH");
+            System.Environment.SetEnvironmentVariable("PATH", NewFolder());
+            try
+            {
+                Assert.Equal(0, ThinPrint.PreparePrinterForFirstRun(Key + @"\Printers\#\Settings", "Name",
+                    "DEFAULT ENGLISH", "printui.dll,PrintUIEntry /e /n #", "Lab1"));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("PATH", path);
+            }
+            Assert.Equal(new[] { "Original" }, Value(key, "Name"));
         }
     }
 }
