@@ -14,6 +14,7 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using System.DirectoryServices;
 using System.Security;
+using System.Runtime.Remoting.Metadata.W3cXsd2001;
 
 
 // <summary>
@@ -127,14 +128,14 @@ namespace MinoNex.Managed.Code
                 {
                     for (int i = 0; i < name.Length; i++)
                     {
-                        Registry.SetValue(regKey, name[i], value[i], valKind);
+                        Registry.SetValue(regKey, name[i], RegistryValue(value[i], valKind), valKind);
 
                     }
 
                 }
                 else
                 {
-                    Registry.SetValue(regKey, names, values, valKind);
+                    Registry.SetValue(regKey, names, RegistryValue(values, valKind), valKind);
                 }
 
                 return 0;
@@ -142,6 +143,17 @@ namespace MinoNex.Managed.Code
             catch (Exception exception)
             {
                 throw new Exception(exception.Message);
+            }
+        }
+
+        // A binary value is given as hex digits, e.g. 0A1B, and a multi-string value as its one string.
+        private static object RegistryValue(string value, RegistryValueKind valKind)
+        {
+            switch (valKind)
+            {
+                case RegistryValueKind.Binary: return SoapHexBinary.Parse(value).Value;
+                case RegistryValueKind.MultiString: return new string[] { value };
+                default: return value;
             }
         }
 
@@ -158,19 +170,21 @@ namespace MinoNex.Managed.Code
                 default: baseRegistryKey = Registry.LocalMachine; break;
             }
 
+            RegistryKey subKey = null;
             try
             {
+                subKey = baseRegistryKey.OpenSubKey(regKey, true);
                 if (!String.IsNullOrEmpty(delimitter))
                 {
                     foreach (string name in values.Split(new string[] { delimitter }, StringSplitOptions.None))
                     {
-                        baseRegistryKey.OpenSubKey(regKey, true).DeleteValue(name);
+                        subKey.DeleteValue(name);
 
                     }
                 }
                 else
                 {
-                    baseRegistryKey.OpenSubKey(regKey, true).DeleteValue(values);
+                    subKey.DeleteValue(values);
                 }
                 return 0;
             }
@@ -180,6 +194,10 @@ namespace MinoNex.Managed.Code
             }
             finally
             {
+                if (subKey != null)
+                {
+                    subKey.Close();
+                }
                 baseRegistryKey.Close();
             }
         }
@@ -374,16 +392,18 @@ namespace MinoNex.Managed.Code
         // </summary>
         // <param name="serviceName"> - Service to be enabled.</param>
         // <param name="startType"> - Sstartup type of the service.</param>
-        // <return value="0: If the service is enabled."></return>
+        // <return value="0: If the service is enabled.
+        // 1: If its start type cannot be changed or, with startService, it fails to start."></return>
         public static int EnableService(string serviceName, uint startType, bool startService)
         {
             ServiceController sc = null;
+            RegistryKey rkey = null;
             try
             {
 
                 sc = new ServiceController(serviceName);
 
-                RegistryKey rkey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + serviceName, false);
+                rkey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + serviceName, false);
                 if (rkey != null)
                 {
                     if (sc.Status != ServiceControllerStatus.Running)
@@ -391,16 +411,20 @@ namespace MinoNex.Managed.Code
                         {
                             IntPtr sHandle = OpenSCManager(null, null, SC_MANAGER_CONNECT);
                             IntPtr svcHandle = OpenService(sHandle, serviceName, SERVICE_CHANGE_CONFIG | STANDARD_RIGHTS_WRITE);
-                            ChangeServiceConfig(svcHandle, SERVICE_NO_CHANGE, startType, SERVICE_NO_CHANGE, null, null,
+                            bool changed = ChangeServiceConfig(svcHandle, SERVICE_NO_CHANGE, startType, SERVICE_NO_CHANGE, null, null,
                                                 IntPtr.Zero, null, null, null, null);
                             CloseServiceHandle(svcHandle);
                             CloseServiceHandle(sHandle);
+                            if (!changed)
+                            {
+                                return 1;
+                            }
                         }
                 }
                 // Start service if startservice flag was passed. 
                 if (startService)
                 {
-                    StartService(serviceName, 20000, false);
+                    return StartService(serviceName, 20000, false);
                 }
 
 
@@ -415,6 +439,10 @@ namespace MinoNex.Managed.Code
                 if (sc != null)
                 {
                     sc.Dispose();
+                }
+                if (rkey != null)
+                {
+                    rkey.Close();
                 }
             }
         }
@@ -443,6 +471,7 @@ namespace MinoNex.Managed.Code
                         {
                             RegistryKey depService = services.OpenSubKey(service.ServiceName);
                             string dependedStartValue = depService.GetValue("Start").ToString();
+                            depService.Close();
                             if (dependedStartValue.Equals("2"))
                             {
                                 service.Start();
@@ -522,6 +551,7 @@ namespace MinoNex.Managed.Code
                 foreach (Process process in processes)
                 {
                     process.Kill();
+                    process.Dispose();
                 }
                 return 0;
             }
@@ -671,6 +701,7 @@ namespace MinoNex.Managed.Code
                 thread = new Thread((new ParameterizedThreadStart(StartApplication)));
                 thread.Name = "ProgressThread";
                 thread.Priority = ThreadPriority.Normal;
+                thread.SetApartmentState(ApartmentState.STA);
                 progwin = new ProgressBarForm(title, progressmsg);
                 thread.Start(progwin);
                 LaunchAnExecutable(Path.GetDirectoryName(_file), Path.GetFileName(_file), _command, true, "runas", ProcessWindowStyle.Hidden);
@@ -683,11 +714,24 @@ namespace MinoNex.Managed.Code
             {
                 if (progwin != null)
                 {
-                    progwin.Dispose();
+                    // The form's window belongs to the progress thread once Application.Run has
+                    // made it: it is closed there, which ends the message loop and disposes it.
+                    while (thread.IsAlive && !progwin.IsHandleCreated)
+                    {
+                        Thread.Sleep(10);
+                    }
+                    if (progwin.IsHandleCreated)
+                    {
+                        progwin.Invoke(new MethodInvoker(progwin.Close));
+                    }
+                    else
+                    {
+                        progwin.Dispose();
+                    }
                 }
-                if (thread != null)
+                if (thread != null && thread.IsAlive)
                 {
-                    thread.Abort();
+                    thread.Join();
                 }
             }
         }

@@ -15,7 +15,7 @@ namespace MinoNex.Managed.Code.Tests
     public class GlobalRegistryTests
     {
         [Fact]
-        public void CreateRegistryKeyValue_writes_one_value_or_a_delimited_list_as_string_or_dword()
+        public void CreateRegistryKeyValue_writes_one_value_or_a_delimited_list_as_string_dword_binary_or_multistring()
         {
             string key = NewKey("Create");
             string full = @"HKEY_LOCAL_MACHINE\" + key;
@@ -23,12 +23,17 @@ namespace MinoNex.Managed.Code.Tests
             Assert.Equal(0, Global.CreateRegistryKeyValue(full, "One", "1"));
             Assert.Equal(0, Global.CreateRegistryKeyValue(full, "A;B", "x;y", ";"));
             Assert.Equal(0, Global.CreateRegistryKeyValue(full, "D;E", "7;8", ";", "DWORD"));
+            Assert.Equal(0, Global.CreateRegistryKeyValue(full, "Bin", "0A1B", "", "binary"));
+            Assert.Equal(0, Global.CreateRegistryKeyValue(full, "M1;M2", "one;two", ";", "multistring"));
 
             Assert.Equal("1", Value(key, "One"));
             Assert.Equal("x", Value(key, "A"));
             Assert.Equal("y", Value(key, "B"));
             Assert.Equal(7, Value(key, "D"));
             Assert.Equal(8, Value(key, "E"));
+            Assert.Equal(new byte[] { 0x0A, 0x1B }, Value(key, "Bin"));
+            Assert.Equal(new[] { "one" }, Value(key, "M1"));
+            Assert.Equal(new[] { "two" }, Value(key, "M2"));
         }
 
         [Fact]
@@ -174,6 +179,12 @@ namespace MinoNex.Managed.Code.Tests
 
             Assert.True(process.WaitForExit(5000));
         }
+
+        [Fact]
+        public void EnableService_returns_1_when_the_service_fails_to_start()
+        {
+            Assert.Equal(1, Global.EnableService("MinoNexMissingService", 2, true));
+        }
     }
 
     public class GlobalTextTests
@@ -224,13 +235,17 @@ namespace MinoNex.Managed.Code.Tests
         {
             string dir = NewFolder(), done = Path.Combine(dir, "done");
             Script(dir, "long.sh", "sleep 2; echo \"$*\" > " + done);
-            string shown = null;
+            string shown = null, apartment = null, disposedOn = null;
             var watcher = new Thread(() =>
             {
                 for (int i = 0; i < 100 && shown == null; i++, Thread.Sleep(50))
                     foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
                         if (form.Visible && form.Text == "Installing")
+                        {
                             shown = form.Text + "|" + string.Join("|", form.Controls.OfType<Label>().Select(label => label.Text));
+                            form.Disposed += delegate { disposedOn = Thread.CurrentThread.Name; };
+                            apartment = form.Invoke(new Func<ApartmentState>(() => Thread.CurrentThread.GetApartmentState())).ToString();
+                        }
             });
             watcher.Start();
 
@@ -239,6 +254,9 @@ namespace MinoNex.Managed.Code.Tests
             Assert.Equal("a b\n", File.ReadAllText(done));
             watcher.Join();
             Assert.Equal("Installing|Please wait", shown);
+            // The form lives on its own STA thread and is closed there, not from the calling thread.
+            Assert.Equal("STA", apartment);
+            Assert.Equal("ProgressThread", disposedOn);
         }
 
         [Fact]
