@@ -89,17 +89,17 @@ namespace MinoNex.Managed.Code
 			out IntPtr SecurityDescriptor,
 			out uint SecurityDescriptorSize);
 		/// <summary>
-		/// Returns a printer handle, or 0 on failure with the reason left in the last Win32 error
-		/// because SetLastError is set; a null pName targets the local spooler.
+		/// Returns a printer handle, or IntPtr.Zero on failure with the reason left in the last Win32
+		/// error because SetLastError is set; a null pName targets the local spooler.
 		/// </summary>
 		[DllImport("winspool.drv", CharSet = CharSet.Auto, SetLastError = true)]
-		static extern int AddPrinter(
+		static extern IntPtr AddPrinter(
 			string pName,
 			uint Level,
 			[In] ref PRINTER_INFO_2 pPrinter
 			);
 		[DllImport("winspool.drv")]
-		static extern int ClosePrinter(int hPrinter);
+		static extern int ClosePrinter(IntPtr hPrinter);
 		/// <summary>
 		/// The same entry point that rundll32 printui.dll,PrintUIEntry reaches; here it is called
 		/// in-process with a command-line string, no owner window and nCmdShow 0.
@@ -120,9 +120,8 @@ namespace MinoNex.Managed.Code
 			{
                 // /Xs changes a printer setting, /q suppresses messages and /n names the printer,
                 // quoted so names with spaces survive, e.g. /Xs /q /n "Lab 1" attributes
-                // -WorkOffline. The PrintUIEntry return code is not examined, so 0 only means the
-                // call did not throw.
-                PrintUIEntry(IntPtr.Zero, IntPtr.Zero, "/Xs /q /n \"" + printerName + "\" attributes -WorkOffline", 0);
+                // -WorkOffline. A nonzero PrintUIEntry result, the call's failure, gives 1.
+                if (PrintUIEntry(IntPtr.Zero, IntPtr.Zero, "/Xs /q /n \"" + printerName + "\" attributes -WorkOffline", 0) != 0) return 1;
 				return 0;
 			}
 			catch
@@ -158,6 +157,7 @@ namespace MinoNex.Managed.Code
 						// Exact, case-sensitive match: a requested port "FILE:" does not match a
 						// stored "file:".
 						if (valuePort.Equals(port)) printerList.Add(printer);
+						subKey.Close();
 					}
 					catch
 					{
@@ -187,8 +187,8 @@ namespace MinoNex.Managed.Code
 			try
 			{
 				// For port FILE: and printer Lab 1 the command is /Xs /q /n "Lab 1" PortName
-				// "FILE:"; as in SetPrinterOnline, the PrintUIEntry result is not checked.
-				PrintUIEntry(System.IntPtr.Zero, System.IntPtr.Zero, "/Xs /q /n \"" + printer + "\" PortName \"" + port + "\"", 0);
+				// "FILE:"; as in SetPrinterOnline, a nonzero PrintUIEntry result gives 1.
+				if (PrintUIEntry(System.IntPtr.Zero, System.IntPtr.Zero, "/Xs /q /n \"" + printer + "\" PortName \"" + port + "\"", 0) != 0) return 1;
 				return 0;
 			}
 			catch
@@ -204,8 +204,8 @@ namespace MinoNex.Managed.Code
 		/// <returns></returns>
 		public static int DeletePrinterByDriverName(string driverName)
 		{
-			// One variable serves every printer, and the finally block closes whichever key was
-			// opened last.
+			// One variable serves every printer: each key is closed once its printer is checked,
+			// and the finally block closes whichever key was opened last.
 			RegistryKey subKey = null;
 			try
 			{
@@ -221,6 +221,7 @@ namespace MinoNex.Managed.Code
 						// the local printer named by /n, quietly because of /q.
 						if (valueDriverName.Equals(driverName))
 							PrintUIEntry(System.IntPtr.Zero, System.IntPtr.Zero, "/dl /q /n \"" + printer + "\"", 0);
+						subKey.Close();
 					}
 					catch
 					{
@@ -268,6 +269,7 @@ namespace MinoNex.Managed.Code
 						string valuePortName = (string)subKey.GetValue("Port");
 						if (valuePortName.Equals(portName))
 							PrintUIEntry(System.IntPtr.Zero, System.IntPtr.Zero, "/dl /q /n \"" + printer + "\"", 0);
+						subKey.Close();
 					}
 					catch
 					{
@@ -300,9 +302,9 @@ namespace MinoNex.Managed.Code
 		/// <returns></returns>
 		public static int CreatePrinterObject(string driverName, string printProcessor, string portName, string printerName, string securityDescriptor = "", string comment = "")
 		{
-			// Stays 0 until AddPrinter succeeds; the finally block uses it to choose between
+			// Stays zero until AddPrinter succeeds; the finally block uses it to choose between
 			// closing the handle and throwing.
-			int hPrinter = 0;
+			IntPtr hPrinter = IntPtr.Zero;
 			try
 			{
 				try
@@ -341,7 +343,7 @@ namespace MinoNex.Managed.Code
 				// Any failure, including an invalid descriptor string, reaches this point with a
 				// zero handle, so the exception the caller sees is built from the last Win32
 				// error.
-				if (hPrinter != 0)
+				if (hPrinter != IntPtr.Zero)
 					Printing.ClosePrinter(hPrinter);
 				else
 					throw new Exception(new Win32Exception(Marshal.GetLastWin32Error()).Message);

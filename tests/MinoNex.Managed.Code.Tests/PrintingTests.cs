@@ -8,17 +8,19 @@ namespace MinoNex.Managed.Code.Tests
     public class PrintingCommandTests
     {
         [Fact]
-        public void SetPrinterOnline_clears_the_offline_attribute_of_the_quoted_printer()
+        public void SetPrinterOnline_clears_the_offline_attribute_of_the_quoted_printer_or_gives_1_when_printui_fails()
         {
             Assert.Equal(new[] { "PrintUIEntry /Xs /q /n \"Lab 1\" attributes -WorkOffline" },
                 Journal(() => Assert.Equal(0, Printing.SetPrinterOnline("Lab 1"))));
+            Assert.Equal(1, Printing.SetPrinterOnline(""));
         }
 
         [Fact]
-        public void AttachPrinterToPort_sets_the_port_name_of_the_printer()
+        public void AttachPrinterToPort_sets_the_port_name_of_the_printer_or_gives_1_when_printui_fails()
         {
             Assert.Equal(new[] { "PrintUIEntry /Xs /q /n \"Lab 1\" PortName \"FILE:\"" },
                 Journal(() => Assert.Equal(0, Printing.AttachPrinterToPort("FILE:", "Lab 1"))));
+            Assert.Equal(1, Printing.AttachPrinterToPort("", "Lab 1"));
         }
 
         [Fact]
@@ -85,7 +87,7 @@ namespace MinoNex.Managed.Code.Tests
             });
 
             Assert.Equal("AddPrinter name=Lab 1 port=FILE: driver=Driver A processor=winprint comment= security=no", lines[0]);
-            Assert.StartsWith("ClosePrinter ", lines[1]);
+            Assert.Equal("ClosePrinter Lab 1", lines[1]);
             Assert.Equal("AddPrinter name=Lab 2 port=FILE: driver=Driver A processor=winprint comment=Front desk security=yes", lines[2]);
             Assert.Equal("Invalid parameter", Assert.Throws<Exception>(() =>
                 Printing.CreatePrinterObject("Driver A", "winprint", "FILE:", "Lab 3", "all users may print")).Message);
