@@ -75,6 +75,7 @@ namespace MinoNex.Managed.Code
                         return String.Empty;
                     }
                     data = shellFolderKey.GetValue(@"Common AppData").ToString();
+                    shellFolderKey.Close();
 
                     RegistryKey profileListKey =
                         Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
@@ -84,6 +85,7 @@ namespace MinoNex.Managed.Code
                     }
                     string defaultUserProfile = profileListKey.GetValue(@"DefaultUserProfile").ToString();
                     string allUsersProfile = profileListKey.GetValue(@"AllUsersProfile").ToString();
+                    profileListKey.Close();
                     // Swaps the all-users profile name inside the common folder path for the
                     // default-user name, which points it at the default user's copy.
                     data = data.Replace(allUsersProfile, defaultUserProfile);
@@ -122,6 +124,7 @@ namespace MinoNex.Managed.Code
                         return String.Empty;
                     }
                     data = shellFolderKey.GetValue(@"Common Desktop").ToString();
+                    shellFolderKey.Close();
 
                     RegistryKey profileListKey =
                         Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
@@ -131,6 +134,7 @@ namespace MinoNex.Managed.Code
                     }
                     string defaultUserProfile = profileListKey.GetValue(@"DefaultUserProfile").ToString();
                     string allUsersProfile = profileListKey.GetValue(@"AllUsersProfile").ToString();
+                    profileListKey.Close();
                     data = data.Replace(allUsersProfile, defaultUserProfile);
                 }
                 else // Per the default NT profile setup in Windows Vista+
@@ -165,6 +169,7 @@ namespace MinoNex.Managed.Code
                         return String.Empty;
                     }
                     data = shellFolderKey.GetValue(@"Common Programs").ToString();
+                    shellFolderKey.Close();
 
                     RegistryKey profileListKey =
                         Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
@@ -174,6 +179,7 @@ namespace MinoNex.Managed.Code
                     }
                     string defaultUserProfile = profileListKey.GetValue(@"DefaultUserProfile").ToString();
                     string allUsersProfile = profileListKey.GetValue(@"AllUsersProfile").ToString();
+                    profileListKey.Close();
                     data = data.Replace(allUsersProfile, defaultUserProfile);
                 }
                 else // Per the default NT profile setup in Windows Vista+
@@ -253,7 +259,13 @@ namespace MinoNex.Managed.Code
             // reset to the buffer size before the next call.
             outputLength = 256;
             System.Text.StringBuilder originalDatabasePath = new System.Text.StringBuilder(outputLength);
-            MsiGetProperty(hInstall, "OriginalDatabase", originalDatabasePath, ref outputLength);
+            // ERROR_MORE_DATA (234) for a longer path: outputLength now holds its length, so a
+            // buffer one larger takes the whole path.
+            if (MsiGetProperty(hInstall, "OriginalDatabase", originalDatabasePath, ref outputLength) == 234)
+            {
+                originalDatabasePath = new System.Text.StringBuilder(++outputLength);
+                MsiGetProperty(hInstall, "OriginalDatabase", originalDatabasePath, ref outputLength);
+            }
             string[] setFile = originalDatabasePath.ToString().Split(@"\".ToCharArray());
             // Takes the text after the last backslash, which is the installer's file name; a path
             // with no backslash yields the whole string.

@@ -16,7 +16,13 @@ namespace MinoNex.Managed.Code.Common
 			{
 				_actionDataValue = new StringBuilder(256);
 				_actionDataValueCount = 256;
-				NativeMethods.MsiGetProperty(handle, propertyName, _actionDataValue, ref _actionDataValueCount);
+				// ERROR_MORE_DATA (234): the count now holds the value's length, so a buffer one
+				// larger takes the whole value.
+				if (NativeMethods.MsiGetProperty(handle, propertyName, _actionDataValue, ref _actionDataValueCount) == 234)
+				{
+					_actionDataValue = new StringBuilder(++_actionDataValueCount);
+					NativeMethods.MsiGetProperty(handle, propertyName, _actionDataValue, ref _actionDataValueCount);
+				}
 
 				System.Collections.Generic.Dictionary<string, string> propertyDictionary = new System.Collections.Generic.Dictionary<string, string>();
 

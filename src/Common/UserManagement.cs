@@ -41,6 +41,10 @@ namespace MinoNex.Managed.Code.Common
                 // If the user exists, this value is not null.
                 return (child != null);
             }
+            catch (System.Runtime.InteropServices.COMException) {
+                // Find throws for a name that the directory does not hold.
+                return false;
+            }
             finally {
                 if (child != null) {
                     child.Dispose();
