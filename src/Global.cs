@@ -217,9 +217,8 @@ namespace MinoNex.Managed.Code
 
         public static int CheckIfLocalMachineRegKeyExists(string regKey)
         {
-            string[] regKeys = null;
-            regKeys = regKey.Split('|');
-            UIntPtr registyKeyOut = new UIntPtr(0);
+            string[] regKeys = regKey.Split('|');
+            UIntPtr registyKeyOut = UIntPtr.Zero;
             try
             {
                 foreach (string rKey in regKeys)
@@ -227,7 +226,7 @@ namespace MinoNex.Managed.Code
                     try
                     {
                         RegOpenKeyExW(HKEY_LOCAL_MACHINE, rKey, 0, KEY_READ | KEY_WOW64_64KEY, out registyKeyOut);
-                        if (registyKeyOut != new UIntPtr(0)) { return 1; };
+                        if (registyKeyOut != UIntPtr.Zero) { return 1; }
                     }
                     catch
                     {
@@ -251,7 +250,7 @@ namespace MinoNex.Managed.Code
         // Function output = registry value or null
         public static string GetLocalMachineRegKeyValue(string regKey, string value)
         {
-            UIntPtr hkeyOut = new UIntPtr(0);
+            UIntPtr hkeyOut = UIntPtr.Zero;
             try
             {
                 uint size = 1024;
@@ -368,19 +367,19 @@ namespace MinoNex.Managed.Code
                 }
                 // remove folder if there are no files in this folder and no other folder in the
                 // current directory.
-                if ((Directory.GetFiles(path).Length == 0))
+                if (Directory.GetFiles(path).Length == 0)
                 {
                     try
                     {
                         Directory.Delete(path);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         // Ignore failure to delete.
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Ignore all exceptions for this function
             }
@@ -407,7 +406,7 @@ namespace MinoNex.Managed.Code
                 if (rkey != null)
                 {
                     if (sc.Status != ServiceControllerStatus.Running)
-                        if (((rkey.GetValue("Start").Equals(4))))
+                        if (rkey.GetValue("Start").Equals(4))
                         {
                             IntPtr sHandle = OpenSCManager(null, null, SC_MANAGER_CONNECT);
                             IntPtr svcHandle = OpenService(sHandle, serviceName, SERVICE_CHANGE_CONFIG | STANDARD_RIGHTS_WRITE);
@@ -573,7 +572,6 @@ namespace MinoNex.Managed.Code
         public static int LaunchAnExecutable(string path, string executable, string arguments = null)
         {
             Process process = null;
-            string verb = null;
             try
             {
                 process = new Process();
@@ -587,11 +585,6 @@ namespace MinoNex.Managed.Code
                 if (arguments != null)
                 {
                     process.StartInfo.Arguments = arguments;
-                }
-
-                if (verb != null)
-                {
-                    process.StartInfo.Verb = verb;
                 }
 
                 process.StartInfo.FileName = fileName;
@@ -698,7 +691,7 @@ namespace MinoNex.Managed.Code
             Thread thread = null;
             try
             {
-                thread = new Thread((new ParameterizedThreadStart(StartApplication)));
+                thread = new Thread(new ParameterizedThreadStart(StartApplication));
                 thread.Name = "ProgressThread";
                 thread.Priority = ThreadPriority.Normal;
                 thread.SetApartmentState(ApartmentState.STA);
@@ -905,7 +898,7 @@ namespace MinoNex.Managed.Code
                 {
                     MinoNex.Managed.Code.Common.UserManagement.SetProfilePath(userName, profilePath);
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     return "";
                 }
@@ -964,8 +957,6 @@ namespace MinoNex.Managed.Code
         internal static HttpStatusCode GetResponse(string url, string username, string password)
         {
             HttpWebResponse item = null;
-            Stream stream = null;
-            StreamReader reader = null;
             try
             {
                 WebRequest req = WebRequest.Create(url);
@@ -982,14 +973,12 @@ namespace MinoNex.Managed.Code
                 item = (HttpWebResponse)req.GetResponse();
                 return item.StatusCode;
             }
-            catch (Exception exception)
+            catch (Exception)
             {
                 return HttpStatusCode.BadRequest;
             }
             finally
             {
-                if (reader != null) { reader.Close(); }
-                if (stream != null) { stream.Dispose(); }
                 if (item != null) { item.Close(); }
             }
 
