@@ -269,7 +269,7 @@ namespace MinoNex.Managed.Code
             string[] setFile = originalDatabasePath.ToString().Split(@"\".ToCharArray());
             // Takes the text after the last backslash, which is the installer's file name; a path
             // with no backslash yields the whole string.
-            string oldDatabaseName = setFile[originalDatabasePath.ToString().Split(@"\".ToCharArray()).Length - 1];
+            string oldDatabaseName = setFile[setFile.Length - 1];
             try
             {
                 // The name still matches BaseInstallerName, so the file was not renamed and
