@@ -153,7 +153,6 @@ namespace MinoNex.Managed.Code
 			// Variables
 			RegistryKey regkeyUrlMonitorPort = null;
 			RegistryKey regkeyUrlMonitorPP = null;
-			IntPtr OldValue = IntPtr.Zero;
 
 			try
 			{
@@ -319,7 +318,7 @@ namespace MinoNex.Managed.Code
 		public static int PreparePrinterForFirstRun(string _subKey, string valueName, string alternateValue, string arguments, string printerName)
 		{
 			// Variables
-			RegistryKey regkeyDKmS = null;
+			RegistryKey regkeyPrinter = null;
 			// Created just before rundll32 starts, so the finally block finds it null when the
 			// method fails before anything is started.
 			Process ExecFileProc = null;
@@ -337,15 +336,15 @@ namespace MinoNex.Managed.Code
 				arguments = arguments.Replace("#", printerName);
 
 				// Access the controlled target regkey of the printer that gets changed temporarily
-				regkeyDKmS = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_subKey, true);
+				regkeyPrinter = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_subKey, true);
 
 				// Backup and change the value of the ProcedureName
-				backupValue = regkeyDKmS.GetValue(valueName);
+				backupValue = regkeyPrinter.GetValue(valueName);
 				// The alternate value is written over valueName as a multi-string while rundll32
 				// runs; if it is absent, GetValue returns null, SetValue throws and the method
 				// returns 1 before anything is started.
-				alternateValueObject = regkeyDKmS.GetValue(alternateValue);
-				regkeyDKmS.SetValue(valueName, alternateValueObject, RegistryValueKind.MultiString);
+				alternateValueObject = regkeyPrinter.GetValue(alternateValue);
+				regkeyPrinter.SetValue(valueName, alternateValueObject, RegistryValueKind.MultiString);
 
 				// -- Start FileExecution
 				ExecFileProc = new Process();
@@ -370,10 +369,10 @@ namespace MinoNex.Managed.Code
 				// Stop FileExecution -- Restore Registry
 				// Restore backup value of the ProcedureName
 
-				regkeyDKmS.SetValue(valueName, backupValue, RegistryValueKind.MultiString);
+				regkeyPrinter.SetValue(valueName, backupValue, RegistryValueKind.MultiString);
 
 				// Mark druck printim first run with deleteing this dummy value.
-				regkeyDKmS.DeleteValue("_" + valueName);
+				regkeyPrinter.DeleteValue("_" + valueName);
 
 				// Restore permissions
 				strUserName = Environment.UserDomainName + @"\" + Environment.UserName;
@@ -387,8 +386,8 @@ namespace MinoNex.Managed.Code
 			}
 			finally
 			{
-				if (regkeyDKmS != null)
-					regkeyDKmS.Close();
+				if (regkeyPrinter != null)
+					regkeyPrinter.Close();
 				if (ExecFileProc != null)
 				{
 					dTime1 = System.DateTime.Now;
@@ -401,7 +400,6 @@ namespace MinoNex.Managed.Code
 					{
 						ExecFileProc.WaitForInputIdle(1000);
 						dTime2 = System.DateTime.Now;
-						dTime2.Subtract(dTime1);
 
 						if (dTime2.Subtract(dTime1).TotalSeconds > 1) //hanging - even with input ilde.
 							ExecFileProc.Kill();
@@ -429,7 +427,7 @@ namespace MinoNex.Managed.Code
 		public static int SetDeviceSetupSettings(string _subKey, string _valuesToDelete, string _valuesToChange, string printerName)
 		{
 			// Variables
-			RegistryKey regkeyDKmS = null;
+			RegistryKey regkeyPrinter = null;
 			string[] arrValuesToChange;
 			string[] arrValuesToDelete;
 			string valueName;
@@ -442,7 +440,7 @@ namespace MinoNex.Managed.Code
 				_subKey = _subKey.Replace("#", printerName);
 
 				// Access the controlled regkey of the printer that contains DeviceSettingsBackup and DeviceSettingsBackupAdvanced
-				regkeyDKmS = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_subKey, true);
+				regkeyPrinter = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_subKey, true);
 
 				// Both lists are |-separated; empty entries are dropped, so an empty string is an
 				// empty list.
@@ -453,7 +451,7 @@ namespace MinoNex.Managed.Code
 				{
 					// DeleteValue throws when the value is absent, so a missing name ends the
 					// method with 1 and leaves the later deletions and all changes undone.
-					regkeyDKmS.DeleteValue(_valueToDelete);
+					regkeyPrinter.DeleteValue(_valueToDelete);
 				}
 
 				foreach (string _valueToChange in arrValuesToChange)
@@ -470,11 +468,11 @@ namespace MinoNex.Managed.Code
 					{
 						// The value arrives as text and is converted to a number for the DWord
 						// write, so Copies#2#DWORD stores 2 and non-numeric text throws, giving 1.
-						regkeyDKmS.SetValue(valueName, value, RegistryValueKind.DWord);
+						regkeyPrinter.SetValue(valueName, value, RegistryValueKind.DWord);
 					}
 					if (valueType == "STRING")
 					{
-						regkeyDKmS.SetValue(valueName, value, RegistryValueKind.String);
+						regkeyPrinter.SetValue(valueName, value, RegistryValueKind.String);
 					}
 				}
 
@@ -486,8 +484,8 @@ namespace MinoNex.Managed.Code
 			}
 			finally
 			{
-				if (regkeyDKmS != null)
-					regkeyDKmS.Close();
+				if (regkeyPrinter != null)
+					regkeyPrinter.Close();
 			}
 		}
 
@@ -505,7 +503,7 @@ namespace MinoNex.Managed.Code
 			// INFO: Enable/Disable Inheritance of Full Control in Advanced Security Manually in AFX GUI
 			// More Info: http://social.msdn.microsoft.com/forums/en-US/vbgeneral/thread/2db683bd-826c-423b-b4dc-df01bb5b48d1/
 			// Variables
-			RegistryKey regkeyDKmS = null;
+			RegistryKey regkeyPrinter = null;
 
 			try
 			{
@@ -513,13 +511,13 @@ namespace MinoNex.Managed.Code
 				_subKey = _subKey.Replace("#", printerName);
 
 				// Access the controlled target regkey of the printer that gets changed temporarily
-				regkeyDKmS = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_subKey, true);
+				regkeyPrinter = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_subKey, true);
 
                 // The key's own access rules are read, the rule is removed from them, and
                 // SetAccessControl writes the rest back.
-                RegistrySecurity security = regkeyDKmS.GetAccessControl();
+                RegistrySecurity security = regkeyPrinter.GetAccessControl();
                 security.RemoveAccessRule(new RegistryAccessRule(identity, RegistryRights.FullControl, AccessControlType.Allow));
-                regkeyDKmS.SetAccessControl(security);
+                regkeyPrinter.SetAccessControl(security);
 
 				return 0;
 			}
@@ -529,8 +527,8 @@ namespace MinoNex.Managed.Code
 			}
 			finally
 			{
-				if (regkeyDKmS != null)
-					regkeyDKmS.Close();
+				if (regkeyPrinter != null)
+					regkeyPrinter.Close();
 			}
 		}
 	}
